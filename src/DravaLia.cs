@@ -28,4 +28,16 @@ internal static class UiLang {
   public static void Save(bool english) { try { File.WriteAllText(savedFile, english ? "en" : "zh"); } catch { } }
 }
 
+/// <summary>
+/// This framework's TextBox has no placeholder text; the example in the label under the box stands in for it.
+/// </summary>
+internal static class NoPlaceholder {
+  public static void PlaceholderUnsupported(TextBox box) { }
+}
+
+internal static class Program {
+  [STAThread]
+  static void Main() { Application.Run(new ManagerForm()); }
+}
+
 }
