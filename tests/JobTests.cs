@@ -141,7 +141,7 @@ namespace DravaLia.Tests {
       using (var m = new Manager()) {
         Bitmap qr = null;
         m.OnForm = form => {
-          if (form.Text == "Connect phone app") {
+          if (qr == null && form.Text == "Connect phone app") {
             qr = (Bitmap)Manager.All(form).OfType<PictureBox>().Single().Image;
             Manager.Find<Button>(form, "Can’t scan? Copy the connection text").PerformClick();
             Manager.Find<Button>(form, "Using an iPhone?").PerformClick();
@@ -248,6 +248,7 @@ namespace DravaLia.Tests {
         m.Until(() => m.Field<Button>("planButton").Text == "Free · see what's included", "the plan");
         m.Field<Button>("planButton").PerformClick();
         Assert.Contains("https://shop.example/assets/buy.html", m.Dialog("the address was copied"));
+        Assert.Equal("https://shop.example/assets/buy.html", Clipboard.GetText());
         Assert.Contains("licence server refused", m.Dialog("Pro setup failed"));
         m.Until(() => m.Field<Button>("planButton").Text == "Free · see what's included", "the plan after the refusal");
       }
