@@ -335,9 +335,9 @@ namespace DravaLia {
         string found = null, expires = null; bool connected = false;
         try {
           string json = Run("license --json", 15000);
-          var m = System.Text.RegularExpressions.Regex.Match(json, "\"plan\"\\s*:\\s*\"(free|pro)\"");
+          var m = Regex.Match(json, "\"plan\"\\s*:\\s*\"(free|pro)\"");
           if (m.Success) found = m.Groups[1].Value;
-          var e = System.Text.RegularExpressions.Regex.Match(json, "\"expiresAt\"\\s*:\\s*\"([^\"]+)\"");
+          var e = Regex.Match(json, "\"expiresAt\"\\s*:\\s*\"([^\"]+)\"");
           if (e.Success) { DateTime d; expires = DateTime.TryParse(e.Groups[1].Value, out d) ? d.ToLocalTime().ToString("yyyy-MM-dd") : e.Groups[1].Value; }
           if (found == "pro") connected = ProConnected();
         } catch { }
@@ -398,8 +398,8 @@ namespace DravaLia {
       form.Controls.Add(box); form.Controls.Add(ok); form.Controls.Add(cancel);
       form.AcceptButton = ok; form.CancelButton = cancel;
       if (form.ShowDialog(this) != DialogResult.OK) return;
-      string value = System.Text.RegularExpressions.Regex.Replace(box.Text, @"\s", "");
-      if (!System.Text.RegularExpressions.Regex.IsMatch(value, @"^[A-Za-z0-9-]{16,40}$")) { MessageBox.Show(T("密钥格式不对，请从邮件里重新复制。", "That key doesn't look right; copy it again from the email.")); return; }
+      string value = Regex.Replace(box.Text, @"\s", "");
+      if (!Regex.IsMatch(value, @"^[A-Za-z0-9-]{16,40}$")) { MessageBox.Show(T("密钥格式不对，请从邮件里重新复制。", "That key doesn't look right; copy it again from the email.")); return; }
       ConnectPro(value);
     }
     void ConnectPro(string licenseKey) {
@@ -423,7 +423,7 @@ namespace DravaLia {
     }
     void JoinHub() {
       string value = pairCode.Text.Trim();
-      if (!System.Text.RegularExpressions.Regex.IsMatch(value, @"^(cmcp://)?[A-Za-z0-9.-]+[ /][0-9A-Za-z-]{8,9}$")) { MessageBox.Show(T("配对码不对，请从手机 App 重新复制。", "That pairing code isn’t right; copy it again from the phone app.")); return; }
+      if (!Regex.IsMatch(value, @"^(cmcp://)?[A-Za-z0-9.-]+[ /][0-9A-Za-z-]{8,9}$")) { MessageBox.Show(T("配对码不对，请从手机 App 重新复制。", "That pairing code isn’t right; copy it again from the phone app.")); return; }
       if (MessageBox.Show(T("加入后，主电脑上连接的 AI 可以完全控制这台电脑，包括读取和修改文件。\n只加入你自己的主电脑。继续？", "After joining, the AI connected to the main computer can fully control this computer, including reading and changing files.\nOnly join your own main computer. Continue?"), T("加入主电脑", "Join main computer"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
       try { string command="join " + Q(value.Replace(" ", "/").Replace("cmcp://", "")); if (!string.IsNullOrWhiteSpace(proxy.Text)) command += " --proxy " + Q(proxy.Text.Trim()); StartCliTask(command, T("加入主电脑", "Join main computer")); }
       catch (Exception e) { MessageBox.Show(e.Message, T("加入失败", "Couldn’t join")); }
@@ -433,7 +433,7 @@ namespace DravaLia {
       if (!File.Exists(file)) return;
       string origin;
       try {
-        var m = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(file), "\"origin\"\\s*:\\s*\"([^\"]+)\"");
+        var m = Regex.Match(File.ReadAllText(file), "\"origin\"\\s*:\\s*\"([^\"]+)\"");
         origin = m.Success ? m.Groups[1].Value : T("（文件里没有主电脑地址）", "(no main computer address in the file)");
       } catch (Exception e) { origin = e.Message; }
       DialogResult ask = MessageBox.Show(this,
