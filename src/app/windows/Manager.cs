@@ -193,8 +193,7 @@ namespace DravaLia {
         var psi = new ProcessStartInfo(node, arguments) { UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true, RedirectStandardError=true, StandardOutputEncoding=new UTF8Encoding(false), StandardErrorEncoding=new UTF8Encoding(false), WorkingDirectory=root };
         var process = new Process { StartInfo = psi, EnableRaisingEvents=true };
         if (!process.Start()) throw new Exception(T("无法启动临时连接。", "Couldn’t start the temporary connection."));
-        var pidFile = managerPidFile;
-        File.WriteAllText(pidFile, process.Id + "|" + process.StartTime.ToUniversalTime().Ticks);
+        File.WriteAllText(managerPidFile, process.Id + "|" + process.StartTime.ToUniversalTime().Ticks);
         process.OutputDataReceived += (s, e) => Log(e.Data);
         process.ErrorDataReceived += (s, e) => Log(e.Data);
         process.BeginOutputReadLine(); process.BeginErrorReadLine();
@@ -218,7 +217,7 @@ namespace DravaLia {
         if (!p.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase) || p.StartTime.ToUniversalTime().Ticks != started) throw new Exception(T("PID 已经被复用，不能安全停止。", "The PID has been reused, so it can’t be stopped safely."));
         using (var search = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId=" + pid)) {
           bool ours=false;
-          foreach (ManagementObject item in search.Get()) { string command = Convert.ToString(item["CommandLine"]); ours = command.IndexOf(Path.Combine(root,"app","bin","miberia.mjs"), StringComparison.OrdinalIgnoreCase) >= 0 && command.Contains(" quick "); }
+          foreach (ManagementObject item in search.Get()) { string command = Convert.ToString(item["CommandLine"]); ours = command.IndexOf(cli, StringComparison.OrdinalIgnoreCase) >= 0 && command.Contains(" quick "); }
           if (!ours) throw new Exception(T("进程身份不匹配，拒绝关闭。", "The process identity doesn’t match; refusing to stop it."));
         }
         var psi = new ProcessStartInfo("taskkill.exe", "/PID " + pid + " /T /F") { UseShellExecute=false, CreateNoWindow=true };
