@@ -103,8 +103,8 @@ namespace DravaLia {
       domain = new TextBox { Location = new Point(15, 450), Width = 305, Height = 29, Text = "example.com" }; content.Controls.Add(domain);
       Button setup = AddButton(content, T("配置固定域名", "Set up fixed domain"), 330, 448, 285, Color.FromArgb(94, 109, 127)); setup.Click += (s, e) => SetupFixed();
       Button install = AddButton(content, T("安装桌面控制 / OCR（需要额外下载）", "Install desktop control / OCR (extra download)"), 15, 495, 600, Color.FromArgb(94, 109, 127)); install.Click += (s, e) => InstallDesktop();
-      Button shell1 = AddButton(content, T("AI 命令行：用 PowerShell", "AI shell: use PowerShell"), 15, 541, 293, Color.FromArgb(94, 109, 127)); shell1.Click += (s, e) => StartCliTask("shell powershell", T("切换到 PowerShell", "Switch to PowerShell"));
-      Button shell2 = AddButton(content, T("AI 命令行：下载并用 Bash（约 60 MB）", "AI shell: download Bash (~60 MB)"), 322, 541, 293, Color.FromArgb(94, 109, 127)); shell2.Click += (s, e) => UseBash();
+      Button powerShell = AddButton(content, T("AI 命令行：用 PowerShell", "AI shell: use PowerShell"), 15, 541, 293, Color.FromArgb(94, 109, 127)); powerShell.Click += (s, e) => StartCliTask("shell powershell", T("切换到 PowerShell", "Switch to PowerShell"));
+      Button bash = AddButton(content, T("AI 命令行：下载并用 Bash（约 60 MB）", "AI shell: download Bash (~60 MB)"), 322, 541, 293, Color.FromArgb(94, 109, 127)); bash.Click += (s, e) => UseBash();
       AddLabel(content, T("多台电脑（一个 MCP 地址控制所有电脑）", "Several computers (one MCP address controls them all)"), 15, 598, true);
       Button open = AddButton(content, T("这台是主电脑：连接手机 App（显示二维码）", "This is the main computer: connect the phone app (show QR code)"), 15, 632, 600, Color.FromArgb(37, 99, 235)); open.Click += (s, e) => ShowAppQr();
       Button invFile = AddButton(content, T("一键生成加入文件（加新电脑不用输配对码）", "Generate join file in one click (add a new computer without a pairing code)"), 15, 678, 600, Color.FromArgb(37, 99, 235));
