@@ -68,7 +68,7 @@ namespace DravaLia.Tests {
       Until(() => Dialogs.Any(d => d.Contains(text)), "a dialog with " + text);
       return Dialogs.First(d => d.Contains(text));
     }
-    /// <summary>Runs the stand-in as the manager does, to set up what a job starts from or to read what it left.</summary>
+    /// <summary>Runs the stand-in as the manager does, to set up what a test starts from or to read what it left.</summary>
     public string Cli(string args) {
       string root = AppDomain.CurrentDomain.BaseDirectory;
       var psi = new ProcessStartInfo(Path.Combine(root, "runtime", "node.exe"), "\"" + Path.Combine(root, "app", "bin", "miberia.mjs") + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };

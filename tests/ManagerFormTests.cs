@@ -8,8 +8,8 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace DravaLia.Tests {
-  /// <summary>One test a job of ../shared/jobs.md, through ManagerForm and the stand-in, each in a home of its own.</summary>
-  public class JobTests {
+  /// <summary>One test for each thing the manager does, through ManagerForm and the stand-in, each in a home of its own.</summary>
+  public class ManagerFormTests {
     const string NotConnected = "○ Not connected yet", FixedUp = "● Fixed domain configured (use the copy buttons to get the connection info)";
 
     [Fact]
